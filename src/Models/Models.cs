@@ -1,0 +1,46 @@
+using System.ComponentModel; using System.Text.Json.Serialization;
+namespace BroadcasterPro.Services;
+public sealed class AppSettings {
+    public string Theme { get; set; } = "Primal Signal"; public string Workspace { get; set; } = "Four Deck Console";
+    public bool StartupLayoutConfigured { get; set; } = false;
+    public List<string>? PanelOrder { get; set; } public List<string>? StudioPanelOrder { get; set; } public List<string>? FourDeckPanelOrder { get; set; } public List<double>? PanelWeights { get; set; }
+    public bool ShowQueue { get; set; }=true; public bool ShowLibrary { get; set; }=true; public bool ShowHistory { get; set; }=true; public bool ShowCartWall { get; set; }=true; public bool ShowEncoder { get; set; }=true; public bool ShowVoiceFx { get; set; }=true; public bool ShowDeckA { get; set; }=true; public bool ShowDeckB { get; set; }=true; public bool ShowDeckC { get; set; }=true; public bool ShowDeckD { get; set; }=true;
+    public int OutputDevice { get; set; } = -1; public double CrossfadeSeconds { get; set; } = 3; public bool AutoAdvance { get; set; } = true;
+    public bool AutoDjEnabled { get; set; } = false; public bool AutoQueueEnabled { get; set; } = false; public string AutomationMode { get; set; } = "AutoDjFill"; public bool AutoDjRotateGenres { get; set; } = true;
+    public bool AutoDjArtistSeparation { get; set; } = true;
+    public int AutoDjArtistSeparationTracks { get; set; } = 15;
+    public int AutoDjRecentTrackAvoidance { get; set; } = 25;
+    public int AutoQueueTarget { get; set; } = 3;
+    public bool RepeatPlaylist { get; set; } = false;
+    public bool SilenceRecoveryEnabled { get; set; } = false; public double SilenceRecoverySeconds { get; set; } = 3; public double SilenceRecoveryCooldownSeconds { get; set; } = 30; public double SilenceRecoveryThresholdDb { get; set; } = -48;
+    public bool AutoDetectTrackSilence { get; set; } = false;
+    public bool VoiceDuckingEnabled { get; set; } = false; public double VoiceDuckingAmount { get; set; } = 16;
+    public double VoiceEqLow { get; set; } = 0;
+    public double VoiceEqMid { get; set; } = 0;
+    public double VoiceEqHigh { get; set; } = 0;
+    public double VoiceEqSubDb { get; set; } = 0;
+    public double VoiceEqAirDb { get; set; } = 0;
+    public double VoiceEqLowCrossoverHz { get; set; } = 400;
+    public double VoiceEqHighCrossoverHz { get; set; } = 2800;
+    public bool VoiceCompressorEnabled { get; set; } = true;
+    public bool VoiceGateEnabled { get; set; } = true;
+    public double VoiceGateThresholdDb { get; set; } = -44;
+    public bool VoiceHighPassEnabled { get; set; } = true;
+    public double VoiceHighPassHz { get; set; } = 80;
+    public double VoiceCompressorThresholdDb { get; set; } = -20; public double VoiceCompressorRatio { get; set; } = 2.5; public double VoiceMakeupGainDb { get; set; } = 2;
+    public double Crossfader { get; set; } = 0;
+    public double DeckAVolume { get; set; } = 1;
+    public double DeckBVolume { get; set; } = 1;
+    public double DeckAEqLow { get; set; } = 0;
+    public double DeckAEqMid { get; set; } = 0;
+    public double DeckAEqHigh { get; set; } = 0;
+    public double DeckBEqLow { get; set; } = 0;
+    public double DeckBEqMid { get; set; } = 0;
+    public double DeckBEqHigh { get; set; } = 0;
+    public double DeckCVolume { get; set; } = 1;
+    public double DeckDVolume { get; set; } = 1;
+    public double MasterVolume { get; set; } = 0.8; public double MicVolume { get; set; } = 1;
+    public int MicDevice { get; set; } = -1; 
+    public double EqLow { get; set; } = 0; public double EqMid { get; set; } = 0; public double EqHigh { get; set; } = 0;
+    public bool LimiterEnabled { get; set; } = false; public bool CompressorEnabled { get; set; } = false;
+}
