@@ -6,6 +6,7 @@ namespace BroadcasterPro
     public partial class ProcessingWindow : Window
     {
         private readonly AudioEngine _engine;
+        private bool _initializing = true;
 
         public ProcessingWindow(AudioEngine engine)
         {
@@ -18,11 +19,13 @@ namespace BroadcasterPro
             LimiterBox.IsChecked = engine.Processor.LimiterEnabled;
             DuckingBox.IsChecked = engine.VoiceDucking.Enabled;
             DuckingSlider.Value = System.Math.Clamp(engine.VoiceDucking.Amount, 0, 0.9);
+            _initializing = false;
             RefreshValues();
         }
 
         private void Eq_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
+            if (_initializing) return;
             _engine.Processor.LowGain = (float)LowSlider.Value;
             _engine.Processor.MidGain = (float)MidSlider.Value;
             _engine.Processor.HighGain = (float)HighSlider.Value;

@@ -118,27 +118,27 @@ public partial class MainWindow : Window
         switch (_encoder.State)
         {
             case EncoderState.Connected:
-                EncLed.Fill = ci("Red");
+                EncLed.Fill = ResourceBrush("Red");
                 BtnEncoderToggle.Background = new SolidColorBrush(Color.FromRgb(0x53, 0x23, 0x2A));
                 TxtViewers.Text = _encoder.Listeners >= 0 ? $"Viewers: {_encoder.Listeners}" : "Viewers: —";
                 TxtEncoder.Text = $"LIVE · {_encSettings.Bitrate} kbps";
                 break;
             case EncoderState.Connecting:
             case EncoderState.Reconnecting:
-                EncLed.Fill = ci("Amber");
+                EncLed.Fill = ResourceBrush("Amber");
                 BtnEncoderToggle.Background = new SolidColorBrush(Color.FromRgb(0x52, 0x41, 0x1F));
                 TxtViewers.Text = "Viewers: —";
                 TxtEncoder.Text = _encoder.State == EncoderState.Connecting ? "Connecting…" : "Reconnecting…";
                 break;
             case EncoderState.Failed:
-                EncLed.Fill = ci("Red");
+                EncLed.Fill = ResourceBrush("Red");
                 BtnEncoderToggle.Background = new SolidColorBrush(Color.FromRgb(0x53, 0x23, 0x2A));
                 TxtViewers.Text = "Viewers: —";
                 TxtEncoder.Text = "Encoder error";
                 break;
             default:
-                EncLed.Fill = ci("Muted");
-                BtnEncoderToggle.Background = ci("Panel2");
+                EncLed.Fill = ResourceBrush("Muted");
+                BtnEncoderToggle.Background = ResourceBrush("Panel2");
                 TxtViewers.Text = "Viewers: —";
                 TxtEncoder.Text = "Encoder off";
                 break;

@@ -235,7 +235,7 @@ public partial class MainWindow : Window
         _timer.Start();
         UpdateThemeChecks();
         UpdatePanelMenuChecks();
-        ApplyPanelOrder(restorePanels: false);
+        ApplyPanelOrder(bigLibrary: false);
         ApplyStudioPanelOrder();
         ApplyFourDeckPanelOrder();
         SetWorkspace(new[] { "Primal Players", "DJ Mode", "Waveforms", "4 Decks", "Big Library", "Mixer" }.Contains(_app.Workspace) ? _app.Workspace : "Primal Players");

@@ -15,9 +15,9 @@ public sealed class AppSettings {
     public bool SilenceRecoveryEnabled { get; set; } = false; public double SilenceRecoverySeconds { get; set; } = 3; public double SilenceRecoveryCooldownSeconds { get; set; } = 30; public double SilenceRecoveryThresholdDb { get; set; } = -48;
     public bool AutoDetectTrackSilence { get; set; } = false;
     public bool VoiceDuckingEnabled { get; set; } = false; public double VoiceDuckingAmount { get; set; } = 16;
-    public double VoiceEqLow { get; set; } = 0;
-    public double VoiceEqMid { get; set; } = 0;
-    public double VoiceEqHigh { get; set; } = 0;
+    public double VoiceEqLow { get; set; } = 1;
+    public double VoiceEqMid { get; set; } = 1;
+    public double VoiceEqHigh { get; set; } = 1;
     public double VoiceEqSubDb { get; set; } = 0;
     public double VoiceEqAirDb { get; set; } = 0;
     public double VoiceEqLowCrossoverHz { get; set; } = 400;
@@ -31,16 +31,16 @@ public sealed class AppSettings {
     public double Crossfader { get; set; } = 0;
     public double DeckAVolume { get; set; } = 1;
     public double DeckBVolume { get; set; } = 1;
-    public double DeckAEqLow { get; set; } = 0;
-    public double DeckAEqMid { get; set; } = 0;
-    public double DeckAEqHigh { get; set; } = 0;
-    public double DeckBEqLow { get; set; } = 0;
-    public double DeckBEqMid { get; set; } = 0;
-    public double DeckBEqHigh { get; set; } = 0;
+    public double DeckAEqLow { get; set; } = 1;
+    public double DeckAEqMid { get; set; } = 1;
+    public double DeckAEqHigh { get; set; } = 1;
+    public double DeckBEqLow { get; set; } = 1;
+    public double DeckBEqMid { get; set; } = 1;
+    public double DeckBEqHigh { get; set; } = 1;
     public double DeckCVolume { get; set; } = 1;
     public double DeckDVolume { get; set; } = 1;
     public double MasterVolume { get; set; } = 0.8; public double MicVolume { get; set; } = 1;
     public int MicDevice { get; set; } = -1; 
-    public double EqLow { get; set; } = 0; public double EqMid { get; set; } = 0; public double EqHigh { get; set; } = 0;
+    public double EqLow { get; set; } = 1; public double EqMid { get; set; } = 1; public double EqHigh { get; set; } = 1;
     public bool LimiterEnabled { get; set; } = false; public bool CompressorEnabled { get; set; } = false;
 }

@@ -97,9 +97,9 @@ public sealed class Deck : ISampleProvider, IDisposable
         lock (_lock) { if (_reader == null) return; if (t < TimeSpan.Zero) t = TimeSpan.Zero; if (t > _reader.TotalTime) t = _reader.TotalTime; _reader.CurrentTime = t; }
     }
     public void SetGain(float g) { lock (_lock) { _gain = _fadeTarget = g; _stopWhenFaded = false; } }
-    public void FadeTo(float target, double seconds, bool stopWhenDone)
+    public void FadeTo(float target, double seconds, bool stopAtEnd)
     {
-        lock (_lock) { _fadeTarget = target; _fadeStep = seconds <= 0 ? 1 : (float)(1.0 / (seconds * Rate)); _stopWhenFaded = stopWhenDone; }
+        lock (_lock) { _fadeTarget = target; _fadeStep = seconds <= 0 ? 1 : (float)(1.0 / (seconds * Rate)); _stopWhenFaded = stopAtEnd; }
     }
 
     public int Read(float[] buffer, int offset, int count)
