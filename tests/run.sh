@@ -12,6 +12,9 @@ PIDS=()
 cleanup() {
     for pid in "${PIDS[@]}"; do kill "$pid" 2>/dev/null; done
     wait 2>/dev/null
+    for pid in "${PIDS[@]}"; do  # the daemons are not children: wait until they are gone
+        for _ in $(seq 1 100); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+    done
     rm -rf "$WORK"
 }
 trap cleanup EXIT
@@ -31,13 +34,13 @@ dotnet build "$PROJECT" -v q -nologo || exit 1
 
 # Firebird 3 (Debian's firebird3.0-server) for the station-storage tests: started as the firebird
 # user when nothing listens on 3050. fbguard -daemon forks; the pid file holds the server's pid,
-# whose parent is the guardian that cleanup stops (it stops the server with it).
+# whose parent is the guardian: cleanup stops both.
 if ! (echo > /dev/tcp/127.0.0.1/3050) 2>/dev/null; then
     FB_PID=/run/firebird3.0/pb-tests.pid
     install -d -o firebird -g firebird /run/firebird3.0 && rm -f "$FB_PID"
     runuser -u firebird -- /usr/sbin/fbguard -daemon -forever -pidfile "$FB_PID"
     wait_port 3050 && [ -s "$FB_PID" ] || exit 1
-    PIDS+=("$(awk '/^PPid:/ {print $2}' "/proc/$(cat "$FB_PID")/status")")
+    PIDS+=("$(awk '/^PPid:/ {print $2}' "/proc/$(cat "$FB_PID")/status")" "$(cat "$FB_PID")")
 fi
 install -d -o firebird -g firebird "$WORK/firebird"
 export PB_FIREBIRD_HOST=127.0.0.1 PB_FIREBIRD_PORT=3050 PB_FIREBIRD_PASSWORD=pbtest PB_FIREBIRD_DATABASE_DIR=$WORK/firebird

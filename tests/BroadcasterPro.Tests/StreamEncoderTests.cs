@@ -71,8 +71,7 @@ public class StreamEncoderTests
         var enc = new StreamEncoder(s);
         enc.Start();
         var expected = autoReconnect ? EncoderState.Reconnecting : EncoderState.Failed;
-        await Until(() => Task.FromResult(enc.State == expected), expected.ToString());
-        Assert.Contains("wrong password", enc.StatusText);
+        await Until(() => Task.FromResult(enc.State == expected && enc.StatusText.Contains("wrong password")), expected + " for the wrong password");
         Assert.True(enc.IsRunning);
         enc.Sample();
         Assert.Equal(-1, enc.Listeners);
