@@ -26,8 +26,8 @@ public partial class AdminSettingsWindow : Window
         CmbWorkspace.SelectedItem = app.Workspace;
         CmbDevice.ItemsSource = new[] { "Default output" }.Concat(AudioEngine.GetDevices()).ToList();
         CmbDevice.SelectedIndex = Math.Clamp(app.OutputDevice + 1, 0, CmbDevice.Items.Count - 1);
-        TxtXfade.Text = app.CrossfadeSeconds.ToString();
-        TxtMaster.Text = app.MasterVolume.ToString();
+        TxtXfade.Text = engine.CrossfadeSeconds.ToString();
+        TxtMaster.Text = engine.MasterVolume.ToString();
         TxtMetadata.Text = encoder.MetadataTemplate;
 
         ChkAutoAdvance.IsChecked = app.AutoAdvance;
@@ -37,7 +37,7 @@ public partial class AdminSettingsWindow : Window
         ChkRepeat.IsChecked = app.RepeatPlaylist;
         ChkRotateGenres.IsChecked = app.AutoDjRotateGenres;
         ChkArtistSeparation.IsChecked = app.AutoDjArtistSeparation;
-        TxtArtistSeparation.Text = app.AutoDjArtistSeparationTracks.ToString();
+        TxtArtistSeparation.Text = Math.Clamp(app.AutoDjArtistSeparationTracks, 0, 12).ToString();
         TxtRecentAvoid.Text = app.AutoDjRecentTrackAvoidance.ToString();
         ChkDetectSilence.IsChecked = app.AutoDetectTrackSilence;
         ChkSilenceRecovery.IsChecked = app.SilenceRecoveryEnabled;

@@ -106,7 +106,7 @@ public partial class MainWindow
     private static List<string> NormalizeOrder(IEnumerable<string>? order, string[] keys) =>
         (order ?? []).Select(NormalizePanelKey).Where(keys.Contains).Concat(keys).Distinct().ToList();
 
-    private List<string> NormalizedPanelOrder() => NormalizeOrder(_app.PanelOrder, DockKeys).Where(IsDockPanelVisible).ToList();
+    private List<string> NormalizedPanelOrder() => NormalizeOrder(_app.PanelOrder, DockKeys).Where(k => _workspace == "Big Library" || IsDockPanelVisible(k)).ToList();
 
     private void ApplyStudioPanelOrder()
     {

@@ -28,6 +28,7 @@ public partial class MainWindow : Window
             UpdateLicenseTitle();
             if (_licenseStatus.IsExpired)
             {
+                _timer.Stop();
                 _engine.DeckA.Stop();
                 _engine.DeckB.Stop();
                 _encoder.Stop(false);
@@ -40,6 +41,7 @@ public partial class MainWindow : Window
                 _licenseStatus = LicensingService.GetStatus();
                 if (!_licenseStatus.IsLicensed) { System.Windows.Application.Current.Shutdown(); return; }
                 UpdateLicenseTitle();
+                _timer.Start();
             }
         }
 

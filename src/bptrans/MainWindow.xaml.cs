@@ -245,6 +245,7 @@ public partial class MainWindow
     private void Device_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (_init || CmbDevice.SelectedIndex < 0) return;
+        _app.OutputDevice = CmbDevice.SelectedIndex - 1;
         _engine.StartOutput(CmbDevice.SelectedIndex - 1);
     }
     private void DeviceMute_Click(object sender, RoutedEventArgs e)
