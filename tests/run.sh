@@ -3,7 +3,6 @@
 # runs the tests, stops what it started and prints "N passed, M failed".
 set -uo pipefail
 cd "$(dirname "$0")/.."
-ROOT=$PWD
 PROJECT=tests/BroadcasterPro.Tests
 OUT=$PROJECT/bin/Debug/net10.0
 WORK=$(mktemp -d /tmp/pb-run.XXXXXX)
