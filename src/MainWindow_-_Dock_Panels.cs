@@ -129,8 +129,10 @@ public partial class MainWindow
     private void CapturePanelWeights()
     {
         var columns = new[] { ColPlaylist, ColLibrary, ColCarts, ColHistory, ColEncoder };
-        for (var i = 0; i < NormalizedPanelOrder().Count(key => GetDockPanel(key) != null); i++)
-            if (columns[i].ActualWidth > 1) _app.PanelWeights[i] = columns[i].ActualWidth;
+        // Star weights on the defaults' scale: the visible columns share their default total by their widths.
+        var visible = Enumerable.Range(0, NormalizedPanelOrder().Count(key => GetDockPanel(key) != null)).Where(i => columns[i].ActualWidth > 1).ToList();
+        double total = visible.Sum(i => new[] { 2.5, 1.8, 1.2, 1.2, 1.3 }[i]), pixels = visible.Sum(i => columns[i].ActualWidth);
+        foreach (var i in visible) _app.PanelWeights[i] = total * columns[i].ActualWidth / pixels;
     }
 
     private void ApplyPanelOrder(bool bigLibrary = false)

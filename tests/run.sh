@@ -77,7 +77,7 @@ gcc -shared -fPIC -pthread -o "$OUT/libwinmm.dll.so" stubs/winmm/winmm.c || exit
 export WINMM_STANDIN_OUTPUT=$WORK/winmm-output.raw
 
 # --- the tests ---
-dotnet test "$PROJECT" --no-build -nologo 2>&1 | tee "$WORK/test.log"
+TMPDIR=$WORK dotnet test "$PROJECT" --no-build -nologo 2>&1 | tee "$WORK/test.log"
 status=${PIPESTATUS[0]}
 passed=$(grep -oE 'Passed: +[0-9]+' "$WORK/test.log" | grep -oE '[0-9]+' | tail -1)
 failed=$(grep -oE 'Failed: +[0-9]+' "$WORK/test.log" | grep -oE '[0-9]+' | tail -1)

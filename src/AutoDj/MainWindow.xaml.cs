@@ -431,7 +431,7 @@ public partial class MainWindow : Window
     }
     private void LibrarySummary_Click(object sender, RoutedEventArgs e)
     {
-        var total = TimeSpan.FromSeconds(_libraryItems.Sum(t => t.DurationSeconds));
+        var total = TimeSpan.FromSeconds(_playlist.Sum(t => t.DurationSeconds));
         MessageBox.Show(this,
             $"Music library: {_libraryItems.Count} tracks\n" +
             $"Playlist: {_playlist.Count} tracks ({Track.Fmt(total)})\n" +

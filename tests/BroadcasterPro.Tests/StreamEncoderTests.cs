@@ -18,7 +18,7 @@ public class StreamEncoderTests
     {
         var s = Settings(type);
         var enc = new StreamEncoder(s);
-        enc.SetSong("Band - Song #7");   // before Start: sent once the connection carries audio
+        enc.SetSong("Beyoncé - Café Noir #7");   // before Start: sent once the connection carries audio
         enc.Start();
         Assert.True(enc.IsRunning);
         using var feeding = new CancellationTokenSource();
@@ -43,7 +43,7 @@ public class StreamEncoderTests
                 ServerType.ShoutcastV1 => "/7.html",
                 _ => $"/admin.cgi?sid={s.Sid}&mode=viewxml&pass={s.AdminPassword}",
             };
-            await Until(async () => (await Http.GetStringAsync($"http://{s.Host}:{s.Port}{statusPath}")).Contains("Band - Song #7"), "title");
+            await Until(async () => (await Http.GetStringAsync($"http://{s.Host}:{s.Port}{statusPath}")).Contains("Beyoncé - Café Noir #7"), "title");
             await Until(() => { enc.Sample(); return Task.FromResult(enc.Listeners == 1 && enc.CurrentKbps > 0); }, "listener counted");
         }
         finally
@@ -75,6 +75,18 @@ public class StreamEncoderTests
         Assert.True(enc.IsRunning);
         enc.Sample();
         Assert.Equal(-1, enc.Listeners);
+        enc.Stop();
+        Assert.Equal(EncoderState.Stopped, enc.State);
+    }
+
+    [Fact]
+    public async Task Empty_host_fails_without_ending_the_program()
+    {
+        var s = Settings(ServerType.Icecast2);
+        s.Host = "";
+        var enc = new StreamEncoder(s);
+        enc.Start();
+        await Until(() => Task.FromResult(enc.State == EncoderState.Failed && enc.StatusText.StartsWith("Cannot reach")), "Failed for the empty host");
         enc.Stop();
         Assert.Equal(EncoderState.Stopped, enc.State);
     }

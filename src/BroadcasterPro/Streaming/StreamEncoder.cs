@@ -116,6 +116,7 @@ public sealed class StreamEncoder
                 failure = "Connection lost: " + (ex.InnerException ?? ex).Message;
             }
             catch (DllNotFoundException) { failure = "MP3 encoder (libmp3lame) not found"; }
+            catch (BadImageFormatException ex) { failure = "MP3 encoder (libmp3lame) cannot be loaded: " + ex.Message; }
             finally { _connected = false; lock (_songLock) _titled = false; }
             if (ct.IsCancellationRequested) return;
             ConnectedSince = null;
@@ -136,7 +137,7 @@ public sealed class StreamEncoder
         Set(again ? EncoderState.Reconnecting : EncoderState.Connecting, $"Connecting to {s.Host}:{port}…", ct);
         using var tcp = new TcpClient { NoDelay = true, SendTimeout = 10000, ReceiveTimeout = 10000 };
         try { tcp.ConnectAsync(s.Host, port, ct).AsTask().GetAwaiter().GetResult(); }
-        catch (SocketException ex) { return $"Cannot reach {s.Host}:{port}: {ex.Message}"; }
+        catch (Exception ex) when (ex is SocketException or ArgumentException) { return $"Cannot reach {s.Host}:{port}: {ex.Message}"; }
         var net = tcp.GetStream();
         string? refusal = ice ? IcecastLogin(net) : ShoutcastLogin(net);
         if (refusal != null) return refusal;
@@ -208,7 +209,7 @@ public sealed class StreamEncoder
         string q = "mode=updinfo&song=" + Uri.EscapeDataString(song);
         _ = s.ServerType switch
         {
-            ServerType.Icecast2 => Get($"/admin/metadata?mount={Uri.EscapeDataString(Mount)}&{q}", true),
+            ServerType.Icecast2 => Get($"/admin/metadata?mount={Uri.EscapeDataString(Mount)}&charset=UTF-8&{q}", true),
             ServerType.ShoutcastV1 => Get($"/admin.cgi?pass={Uri.EscapeDataString(s.Password)}&{q}", false),
             _ => Get($"/admin.cgi?sid={s.Sid}&pass={Uri.EscapeDataString(s.Password)}&{q}", false),
         };
