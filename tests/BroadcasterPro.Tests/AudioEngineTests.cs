@@ -143,12 +143,16 @@ public class AudioEngineTests
         Assert.True(HeardTogether(Left(rec), 440, 1320));
     }
 
-    [Fact]
-    public void StationRecordingHoldsTheOnAirMixAtTheMasterVolume()
+    // Device 1 does not open on the stand-in (it has only device 0): the recording runs without a device.
+    [Theory]
+    [InlineData(-1)]
+    [InlineData(1)]
+    public void StationRecordingHoldsTheOnAirMixAtTheMasterVolume(int device)
     {
-        string rec = Path.Combine(Dir, "station.wav");
+        string rec = Path.Combine(Dir, $"station{device}.wav");
         using (var engine = Start())
         {
+            engine.StartOutput(device);
             engine.MasterVolume = 0.5f;
             engine.StartRecording(rec);
             Assert.True(engine.IsRecording);
@@ -218,6 +222,7 @@ public class AudioEngineTests
             engine.DeckB.CueMonitor = true;
             engine.PlayDeck(engine.DeckB);
             Assert.Same(engine.DeckA, engine.Active);
+            Until(() => engine.DeckA.Position > TimeSpan.Zero);   // the device has begun to pull (slow on a cold start)
             Thread.Sleep(300);
             local = DevicePlays(output, 0.5);
             engine.DeviceMuted = true;

@@ -37,6 +37,7 @@ namespace BroadcasterPro.Audio
         private float _deviceVolumeBeforeMute = 1f;
         private readonly object _outLock = new object();
         private WaveOutEvent _out;
+        private System.Threading.Timer _clock;   // pulls the air chain while no device plays it
         private readonly System.Threading.SynchronizationContext _ui = System.Threading.SynchronizationContext.Current;
 
         // On-air recording
@@ -239,6 +240,8 @@ namespace BroadcasterPro.Audio
                 }
                 _out?.Dispose();
                 _out = null;
+                _clock?.Dispose();
+                _clock = null;
 
                 try
                 {
@@ -256,6 +259,14 @@ namespace BroadcasterPro.Audio
                 {
                     // The streams and recorder still run without a device; report it.
                     Error?.Invoke("Audio output error: " + ex.Message);
+                    var started = System.Diagnostics.Stopwatch.StartNew();
+                    var block = new float[4410 * 2];   // 100 ms
+                    long pulled = 0;
+                    _clock = new System.Threading.Timer(_ =>
+                    {
+                        lock (block)
+                            for (; pulled < started.ElapsedMilliseconds / 100; pulled++) _deviceOutput.Read(block, 0, block.Length);
+                    }, null, 0, 100);
                 }
             }
         }
@@ -335,8 +346,8 @@ namespace BroadcasterPro.Audio
         /// get a clean per-poll value to drive a meter).</summary>
         public float TakeMicPeak()
         {
-            var peak = Math.Max(_micPeak, Math.Max(_micPeakLeft, _micPeakRight));
-            _micPeak = _micPeakLeft = _micPeakRight = 0f;
+            var peak = _micPeak;
+            _micPeak = 0f;
             return peak;
         }
 
@@ -346,7 +357,6 @@ namespace BroadcasterPro.Audio
             var left = _micPeakLeft;
             var right = _micPeakRight;
             _micPeakLeft = _micPeakRight = 0f;
-            _micPeak = 0f;
             return (left, right);
         }
 
@@ -579,6 +589,8 @@ namespace BroadcasterPro.Audio
                 }
                 _out?.Dispose();
                 _out = null;
+                _clock?.Dispose();
+                _clock = null;
             }
             DeckA.Dispose(); DeckB.Dispose(); DeckC.Dispose(); DeckD.Dispose(); CartDeck.Dispose();
         }
