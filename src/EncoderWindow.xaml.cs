@@ -105,7 +105,7 @@ namespace BroadcasterPro
             bool live = _enc.State == EncoderState.Connected;
             TxtKbps.Text = live ? $"{_enc.CurrentKbps:0} kbps" : "—";
             TxtListeners.Text = live && _enc.Listeners >= 0 ? _enc.Listeners.ToString() : "—";
-            TxtUptime.Text = live && _enc.ConnectedSince is DateTime t ? (DateTime.Now - t).ToString(@"hh\:mm\:ss") : "—";
+            TxtUptime.Text = live && _enc.ConnectedSince is DateTime t ? TimeSpan.FromSeconds((int)(DateTime.Now - t).TotalSeconds).ToString("c") : "—";
             TxtSent.Text = live ? $"{_enc.BytesSent / 1024.0 / 1024.0:0.0} MB" : "—";
             BtnStart.Content = _enc.IsRunning ? "■ Stop broadcasting" : "● Start broadcasting";
         }

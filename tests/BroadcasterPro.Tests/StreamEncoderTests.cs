@@ -44,6 +44,10 @@ public class StreamEncoderTests
                 _ => $"/admin.cgi?sid={s.Sid}&mode=viewxml&pass={s.AdminPassword}",
             };
             await Until(async () => (await Http.GetStringAsync($"http://{s.Host}:{s.Port}{statusPath}")).Contains("Beyoncé - Café Noir #7"), "title");
+            s.Password = "edited for the next connection";   // the encoder window applies its edits while live
+            s.Mount = "/next-show";
+            enc.SetSong("Second song");
+            await Until(async () => (await Http.GetStringAsync($"http://{s.Host}:{s.Port}{statusPath}")).Contains("Second song"), "the next title");
             await Until(() => { enc.Sample(); return Task.FromResult(enc.Listeners == 1 && enc.CurrentKbps > 0); }, "listener counted");
         }
         finally

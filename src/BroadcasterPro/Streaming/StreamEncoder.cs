@@ -36,6 +36,7 @@ public sealed class StreamEncoder
     private bool _titled;   // this connection has carried audio: titles go out at once
     private long _bytesSent, _sampledBytes;
     private DateTime _sampledAt;
+    private EncoderSettings _session = new();   // the connection's own copy: edits to Settings apply from the next one
 
     public StreamEncoder(EncoderSettings settings) => Settings = settings;
 
@@ -91,7 +92,7 @@ public sealed class StreamEncoder
         if (!_connected) { Listeners = -1; return; }
         if (_polling) return;
         _polling = true;
-        var s = Settings;
+        var s = _session;
         string path = s.ServerType switch
         {
             ServerType.Icecast2 => "/status-json.xsl",
@@ -131,7 +132,7 @@ public sealed class StreamEncoder
     // One connection: log in, then encode and send until the stop or a lost connection. Returns the refusal.
     private string? Session(bool again, CancellationToken ct)
     {
-        var s = Settings;
+        var s = _session = JsonSerializer.Deserialize<EncoderSettings>(JsonSerializer.Serialize(Settings))!;
         bool ice = s.ServerType == ServerType.Icecast2;
         int port = ice ? s.Port : s.Port + 1;
         Set(again ? EncoderState.Reconnecting : EncoderState.Connecting, $"Connecting to {s.Host}:{port}…", ct);
@@ -167,7 +168,7 @@ public sealed class StreamEncoder
 
     private string? IcecastLogin(NetworkStream net)
     {
-        var s = Settings;
+        var s = _session;
         string auth = Convert.ToBase64String(Encoding.UTF8.GetBytes("source:" + s.Password));
         WriteText(net, $"PUT {Mount} HTTP/1.1\r\nHost: {s.Host}:{s.Port}\r\nAuthorization: Basic {auth}\r\n" +
             "User-Agent: PrimalBroadcaster\r\nContent-Type: audio/mpeg\r\n" +
@@ -186,7 +187,7 @@ public sealed class StreamEncoder
 
     private string? ShoutcastLogin(NetworkStream net)
     {
-        var s = Settings;
+        var s = _session;
         WriteText(net, (s.ServerType == ServerType.ShoutcastV2 ? $"{s.Password}:#{s.Sid}" : s.Password) + "\r\n");
         string answer = ReadLine(net);
         if (!answer.StartsWith("OK")) return answer.Length == 0 ? "Server closed the connection" :
@@ -205,7 +206,7 @@ public sealed class StreamEncoder
 
     private void SendSong(string song)
     {
-        var s = Settings;
+        var s = _session;
         string q = "mode=updinfo&song=" + Uri.EscapeDataString(song);
         _ = s.ServerType switch
         {
@@ -219,10 +220,10 @@ public sealed class StreamEncoder
     {
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, $"http://{Settings.Host}:{Settings.Port}{pathAndQuery}");
+            using var req = new HttpRequestMessage(HttpMethod.Get, $"http://{_session.Host}:{_session.Port}{pathAndQuery}");
             // SHOUTcast answers its pages only to browsers.
             req.Headers.TryAddWithoutValidation("User-Agent", "Mozilla/5.0 (PrimalBroadcaster)");
-            if (sourceAuth) req.Headers.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("source:" + Settings.Password)));
+            if (sourceAuth) req.Headers.Authorization = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("source:" + _session.Password)));
             using var res = await Http.SendAsync(req);
             return res.IsSuccessStatusCode ? await res.Content.ReadAsStringAsync() : null;
         }
@@ -233,7 +234,7 @@ public sealed class StreamEncoder
     {
         try
         {
-            switch (Settings.ServerType)
+            switch (_session.ServerType)
             {
                 case ServerType.Icecast2:
                     if (!JsonDocument.Parse(page).RootElement.GetProperty("icestats").TryGetProperty("source", out var src)) return -1;
@@ -251,7 +252,7 @@ public sealed class StreamEncoder
             or InvalidOperationException or NullReferenceException or ArgumentOutOfRangeException) { return -1; }
     }
 
-    private string Mount => Settings.Mount.StartsWith('/') ? Settings.Mount : "/" + Settings.Mount;
+    private string Mount => _session.Mount.StartsWith('/') ? _session.Mount : "/" + _session.Mount;
 
     private void Set(EncoderState state, string text, CancellationToken ct)
     {
