@@ -14,7 +14,7 @@ public sealed class AppSettings {
     public bool RepeatPlaylist { get; set; } = false;
     public bool SilenceRecoveryEnabled { get; set; } = false; public double SilenceRecoverySeconds { get; set; } = 3; public double SilenceRecoveryCooldownSeconds { get; set; } = 30; public double SilenceRecoveryThresholdDb { get; set; } = -48;
     public bool AutoDetectTrackSilence { get; set; } = false;
-    public bool VoiceDuckingEnabled { get; set; } = false; public double VoiceDuckingAmount { get; set; } = 16;
+    public bool VoiceDuckingEnabled { get; set; } = false; public double VoiceDuckingAmount { get; set; } = 0.6;
     public double VoiceEqLow { get; set; } = 1;
     public double VoiceEqMid { get; set; } = 1;
     public double VoiceEqHigh { get; set; } = 1;

@@ -58,6 +58,8 @@ public sealed class LibraryService
             }
             return tracks;
         });
+        known.UnionWith(Tracks.Select(t => t.Path));   // added while the scan ran (another drop, a single import)
+        found.RemoveAll(t => known.Contains(t.Path));
         Tracks.AddRange(found);
         return found;
     }

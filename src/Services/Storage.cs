@@ -137,9 +137,10 @@ public static class Storage {
             string path = Path.Combine(Dir, name + ".json");
             if (!File.Exists(path)) continue;
             using var exists = connection.CreateCommand();
-            exists.CommandText = "SELECT COUNT(*) FROM PB_APP_STATE WHERE STATE_KEY = @key";
+            exists.CommandText = "SELECT DATEDIFF(MILLISECOND, UPDATED_AT, CURRENT_TIMESTAMP) FROM PB_APP_STATE WHERE STATE_KEY = @key";
             exists.Parameters.Add("@key", FbDbType.VarChar, 64).Value = name;
-            if (Convert.ToInt32(exists.ExecuteScalar()) > 0) continue;
+            // A row saved after the file wins; a file saved later (while Firebird was off or unreachable) is copied.
+            if (exists.ExecuteScalar() is { } age and not DBNull && Convert.ToDouble(age) < (DateTime.Now - File.GetLastWriteTime(path)).TotalMilliseconds) continue;
             SaveFirebird(connection, name, File.ReadAllText(path));
         }
     }

@@ -96,15 +96,16 @@ public class AudioPartsTests
         Assert.All(buffer, s => Assert.Equal(0f, s));
     }
 
+    // At a new station's ducking amount (AppSettings), as the main window applies it.
     [Theory]
-    [InlineData(true, 0.5f)]
+    [InlineData(true, 0.4f)]
     [InlineData(false, 1f)]
     public void VoiceDucksMusicOnlyWhenEnabled(bool enabled, float expectedMusicGain)
     {
         var format = WaveFormat.CreateIeeeFloatWaveFormat(44100, 2);
         var music = new SignalGenerator(44100, 2) { Type = SignalGeneratorType.Square, Gain = 0.4, Frequency = 50 };
         var voice = new BufferedWaveProvider(format) { BufferDuration = TimeSpan.FromSeconds(3), ReadFully = true };
-        var ducking = new VoiceDuckingSampleProvider(music, voice.ToSampleProvider()) { Enabled = enabled, Amount = 0.5f };
+        var ducking = new VoiceDuckingSampleProvider(music, voice.ToSampleProvider()) { Enabled = enabled, Amount = (float)new AppSettings().VoiceDuckingAmount };
         var buffer = new float[44100 * 2];
         ducking.Read(buffer, 0, buffer.Length);           // no voice: music at full level
         Assert.InRange(buffer.Max(), 0.39f, 0.41f);

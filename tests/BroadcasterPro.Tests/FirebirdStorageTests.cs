@@ -71,6 +71,10 @@ public class FirebirdStorageTests : IDisposable
         Assert.Equal("/music/db.mp3", Assert.Single(Storage.Load<List<Track>>("playlist")).Path);
         File.WriteAllText(JsonPath("playlist"), "[{\"Path\":\"/music/json.mp3\"}]");
         Assert.Equal("/music/json.mp3", Assert.Single(Storage.Load<List<Track>>("playlist")).Path);
+
+        Storage.Save("playlist", new List<Track> { new() { Path = "/music/saved-while-off.mp3" } });
+        Storage.ConfigureFirebird(_settings);   // on again: the state saved while it was off is copied over the older row
+        Assert.Equal("/music/saved-while-off.mp3", Assert.Single(Storage.Load<List<Track>>("playlist")).Path);
     }
 
     [Fact]

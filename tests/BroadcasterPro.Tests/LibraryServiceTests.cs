@@ -37,7 +37,14 @@ public class LibraryServiceTests
         Assert.Equal(15, p.DurationSeconds, 1);
         Assert.InRange(p.CueIn, 0.9, 1.0);
         Assert.InRange(p.OutroStart!.Value, 12.9, 13.1);
+
+        // A file imported while the scan reads it (dropped on a deck meanwhile) is not added twice.
+        string late = TestSupport.WriteWav(Path.Combine(dir, "late.wav"), 1, channels: 1);
+        Assert.Empty(await library.ScanAsync(dir, new Importing(path => library.Tracks.Add(new() { Path = path })), detectSilence: false));
+        Assert.Single(library.Tracks, t => t.Path == late);
     }
+
+    sealed class Importing(Action<string> import) : IProgress<string> { public void Report(string path) => import(path); }
 
     [Fact]
     public void ReadTrack_TitleFallsBackToFileName_NullWhenNotAudioOrUnreadable()
