@@ -93,7 +93,7 @@ public partial class MainWindow
         var targetPanel = GetDockPanel(target);
         if (sourcePanel == null || targetPanel == null || sourcePanel == targetPanel) return;
 
-        var order = NormalizedPanelOrder();
+        var order = NormalizeOrder(_app.PanelOrder, DockKeys);
         var sourceIndex = order.IndexOf(NormalizePanelKey(source));
         var targetIndex = order.IndexOf(NormalizePanelKey(target));
         if (sourceIndex < 0 || targetIndex < 0) return;
@@ -138,7 +138,7 @@ public partial class MainWindow
     private void ApplyPanelOrder(bool bigLibrary = false)
     {
         var order = NormalizedPanelOrder();
-        _app.PanelOrder = order;
+        _app.PanelOrder = NormalizeOrder(_app.PanelOrder, DockKeys);   // hidden panels keep their places
         var columns = new[] { ColPlaylist, ColLibrary, ColCarts, ColHistory, ColEncoder };
         var splitters = new[] { SplitterDock1, SplitterDock2, SplitterDock3, SplitterDock4 };
 
@@ -172,7 +172,7 @@ public partial class MainWindow
 
     private void SavePanelOrder()
     {
-        _app.PanelOrder = NormalizedPanelOrder();
+        _app.PanelOrder = NormalizeOrder(_app.PanelOrder, DockKeys);
         Storage.Save("app", _app);
     }
 
@@ -216,18 +216,18 @@ public partial class MainWindow
 
     private void ResetPanels_Click(object sender, RoutedEventArgs e)
     {
+        SetWorkspace("Primal Players");   // first: leaving the old layout captures its widths
         _app.PanelOrder = ["Queue", "Library", "History", "Cart wall", "Encoder"];
         _app.StudioPanelOrder = ["Deck A", "Mixer", "Deck B", "Voice FX"];
         _app.FourDeckPanelOrder = ["4 Deck A", "4 Deck B", "4 Deck C", "4 Deck D"];
         _app.PanelWeights = [2.5, 1.8, 1.2, 1.2, 1.3];
-        _app.ShowQueue = _app.ShowLibrary = _app.ShowHistory = _app.ShowEncoder = false;
-        _app.ShowCartWall = _app.ShowVoiceFx = true;
+        _app.ShowHistory = _app.ShowCartWall = _app.ShowEncoder = false;
+        _app.ShowQueue = _app.ShowLibrary = _app.ShowVoiceFx = true;
         _app.ShowDeckA = _app.ShowDeckB = _app.ShowDeckC = _app.ShowDeckD = true;
         UpdatePanelMenuChecks();
-        ApplyPanelOrder(_workspace == "Big Library");
+        UpdateDockPanelVisibility();
         ApplyStudioPanelOrder();
         ApplyFourDeckPanelOrder();
-        SetWorkspace("Primal Players");
         Storage.Save("app", _app);
         TxtStatus.Text = "Panel layout reset.";
     }

@@ -165,6 +165,7 @@ public partial class MainWindow : Window
         int idx = _current != null ? _playlist.IndexOf(_current) : -1;
         if (idx < 0) idx = _lastIndex;
         int ni = idx >= 0 ? idx + 1 : 0;
+        while (ni < _playlist.Count && !File.Exists(_playlist[ni].Path)) ni++;   // a moved or deleted file would stop playout
         if (!string.IsNullOrWhiteSpace(_current?.ScheduledBlockId))
         {
             if (ni < _playlist.Count && _playlist[ni].ScheduledBlockId == _current.ScheduledBlockId)
@@ -173,7 +174,7 @@ public partial class MainWindow : Window
         }
         if (ChkAutoQueue.IsChecked == true) MaintainAutoQueue();
         if (ni >= 0 && ni < _playlist.Count) return _playlist[ni];
-        if (MenuRepeat.IsChecked && _playlist.Count > 0) return _playlist[0];
+        if (MenuRepeat.IsChecked && _playlist.FirstOrDefault(t => File.Exists(t.Path)) is { } first) return first;
         if (ChkAutoDj.IsChecked == true)
         {
             var random = ChooseAutoDjTrack();
@@ -210,6 +211,9 @@ public partial class MainWindow : Window
         {
             var recentPaths = _history.Take(Math.Clamp(_app.AutoDjRecentTrackAvoidance, 0, 30))
                 .Select(h => h.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var current = _current != null ? _playlist.IndexOf(_current) : -1;
+            if (current < 0) current = _lastIndex;
+            recentPaths.UnionWith(_playlist.Skip(current + 1).Select(t => t.Path));   // nor a track still waiting in the queue
             availability = _libraryItems.Where(t => !string.Equals(t.Path, _current?.Path, StringComparison.OrdinalIgnoreCase) && !recentPaths.Contains(t.Path)).ToList();
         }
         if (availability.Count == 0) availability = _libraryItems.Where(t => !string.Equals(t.Path, _current?.Path, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -241,14 +245,14 @@ public partial class MainWindow : Window
     {
         if (ChkAutoQueue.IsChecked == true) MaintainAutoQueue();
         var deck = _engine.Active;
-        if (deck != null && deck.IsLoaded && !deck.IsPlaying)
+        if (deck != null && deck.IsLoaded && !deck.IsPlaying && deck.Position < deck.Duration)   // paused or stopped, not ended
         {
             _engine.PlayDeck(deck);
             TxtStatus.Text = "Auto DJ resumed the loaded deck.";
             return;
         }
-        if (_engine.DeckA.IsPlaying || _engine.DeckB.IsPlaying) return;
-        var first = PlaylistList.SelectedItem as Track ?? _playlist.FirstOrDefault();
+        if (_engine.DeckA.IsPlaying || _engine.DeckB.IsPlaying || _engine.DeckC.IsPlaying || _engine.DeckD.IsPlaying) return;
+        var first = PlaylistList.SelectedItem as Track ?? GetNextTrack();
         if (first == null)
         {
             first = ChooseAutoDjTrack()?.Clone();

@@ -52,11 +52,12 @@ public partial class MainWindow : Window
                 if (Directory.Exists(p))
                 {
                     var scanned = await _library.ScanAsync(p, progress: null, _app.AutoDetectTrackSilence);
-                    foreach (var t in scanned)
-                    {
-                        _libraryItems.Add(t);
+                    foreach (var t in scanned) _libraryItems.Add(t);
+                    // Every library track under the folder is queued, the ones known before this scan too.
+                    var folder = Path.EndsInDirectorySeparator(p) ? p : p + Path.DirectorySeparatorChar;
+                    foreach (var t in _library.Tracks.Where(x => x.Path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                                 .OrderBy(x => x.Path, StringComparer.OrdinalIgnoreCase).ToList())
                         _playlist.Insert(Math.Clamp(index++, 0, _playlist.Count), t.Clone());
-                    }
                 }
                 else if (File.Exists(p) && LibraryService.IsAudio(p))
                 {

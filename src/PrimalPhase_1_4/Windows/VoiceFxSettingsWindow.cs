@@ -30,7 +30,7 @@ public partial class VoiceFxSettingsWindow : Window
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         int selectedDevice = MicDeviceBox.SelectedIndex;
-        bool deviceChanged = MicDeviceBox.IsEnabled && selectedDevice >= 0 && selectedDevice != _settings.MicDevice;
+        bool deviceChanged = MicDeviceBox.IsEnabled && selectedDevice >= 0 && selectedDevice != Math.Clamp(_settings.MicDevice, 0, MicDeviceBox.Items.Count - 1);   // as shown when opened
         bool wasOn = _engine.MicrophoneOn;
         if (deviceChanged && _engine.IsVoiceTrackRecording)
         {
