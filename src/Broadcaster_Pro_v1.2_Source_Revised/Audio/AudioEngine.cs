@@ -265,7 +265,8 @@ namespace BroadcasterPro.Audio
                     _clock = new System.Threading.Timer(_ =>
                     {
                         lock (block)
-                            for (; pulled < started.ElapsedMilliseconds / 100; pulled++) _deviceOutput.Read(block, 0, block.Length);
+                            try { for (; pulled < started.ElapsedMilliseconds / 100; pulled++) _deviceOutput.Read(block, 0, block.Length); }
+                            catch (Exception error) { Error?.Invoke("Audio output error: " + error.Message); }   // a timer's exception would end the program
                     }, null, 0, 100);
                 }
             }
