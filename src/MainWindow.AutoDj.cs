@@ -449,4 +449,20 @@ public partial class MainWindow : Window
         SearchBox.Clear();
         SearchBox.Focus();
     }
+    private void ProcessSchedules()
+    {
+        var now = DateTime.Now;
+        foreach (var evt in _schedule.Where(s => s.IsDue(now)).ToList())
+        {
+            var block = evt.Run(now);
+            Storage.Save("schedule", _schedule.ToList());
+            if (block.Count == 0) { TxtStatus.Text = $"Scheduled \"{evt.Title}\" has no readable audio."; continue; }
+            var index = _current != null ? _playlist.IndexOf(_current) : -1;
+            if (index < 0) index = _lastIndex;
+            index = Math.Clamp(index + 1, 0, _playlist.Count);
+            foreach (var track in block) _playlist.Insert(index++, track);
+            _engine.PlayTrack(block[0], crossfade: true);
+            TxtStatus.Text = $"Scheduled \"{evt.Title}\" started ({block.Count} tracks).";
+        }
+    }
 }

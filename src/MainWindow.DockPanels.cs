@@ -13,6 +13,10 @@ namespace BroadcasterPro;
 
 public partial class MainWindow
 {
+    private static readonly string[] DockKeys = ["Queue", "Library", "History", "Cart wall", "Encoder"];
+    private static readonly string[] StudioKeys = ["Deck A", "Mixer", "Deck B", "Voice FX"];
+    private static readonly string[] FourDeckKeys = ["4 Deck A", "4 Deck B", "4 Deck C", "4 Deck D"];
+
     private void StudioPanelHeader_Move(object sender, MouseEventArgs e)
     {
         var activeSender = sender as FrameworkElement;
@@ -425,5 +429,32 @@ public partial class MainWindow
         if (_historyWindow is { IsLoaded: true }) { _historyWindow.Activate(); return; }
         _historyWindow = new HistoryWindow(_history){ Owner = this };
         _historyWindow.Show();
+    }
+
+    private static List<string> NormalizeOrder(IEnumerable<string>? order, string[] keys) =>
+        (order ?? []).Select(NormalizePanelKey).Where(keys.Contains).Concat(keys).Distinct().ToList();
+
+    private List<string> NormalizedPanelOrder() => NormalizeOrder(_app.PanelOrder, DockKeys).Where(k => _workspace == "Big Library" || IsDockPanelVisible(k)).ToList();
+
+    private void ApplyStudioPanelOrder()
+    {
+        _app.StudioPanelOrder = NormalizeOrder(_app.StudioPanelOrder, StudioKeys);
+        for (var i = 0; i < 4; i++) Grid.SetColumn(GetStudioPanel(_app.StudioPanelOrder[i])!, i);
+        ApplyStudioPanelWidths();
+    }
+
+    private void ApplyFourDeckPanelOrder()
+    {
+        _app.FourDeckPanelOrder = NormalizeOrder(_app.FourDeckPanelOrder, FourDeckKeys);
+        var shown = new[] { _app.ShowDeckA, _app.ShowDeckB, _app.ShowDeckC, _app.ShowDeckD };
+        for (var i = 0; i < 4; i++)
+        {
+            var key = _app.FourDeckPanelOrder[i];
+            var visible = shown[Array.IndexOf(FourDeckKeys, key)];
+            var panel = GetFourDeckPanel(key)!;
+            Grid.SetColumn(panel, i);
+            panel.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+            FourDeckWorkspace.ColumnDefinitions[i].Width = visible ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
+        }
     }
 }

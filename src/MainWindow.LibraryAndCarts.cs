@@ -12,10 +12,6 @@ namespace BroadcasterPro;
 
 public partial class MainWindow
 {
-    private static readonly string[] DockKeys = ["Queue", "Library", "History", "Cart wall", "Encoder"];
-    private static readonly string[] StudioKeys = ["Deck A", "Mixer", "Deck B", "Voice FX"];
-    private static readonly string[] FourDeckKeys = ["4 Deck A", "4 Deck B", "4 Deck C", "4 Deck D"];
-
     private Track? ImportFile(string path)
     {
         var known = _library.Tracks.FirstOrDefault(t => string.Equals(t.Path, path, StringComparison.OrdinalIgnoreCase));
@@ -101,49 +97,5 @@ public partial class MainWindow
         RefreshCarts();
         TxtStatus.Text = $"Cart {index + 1} set to {_carts[index].Name}.";
         e.Handled = true;
-    }
-
-    private static List<string> NormalizeOrder(IEnumerable<string>? order, string[] keys) =>
-        (order ?? []).Select(NormalizePanelKey).Where(keys.Contains).Concat(keys).Distinct().ToList();
-
-    private List<string> NormalizedPanelOrder() => NormalizeOrder(_app.PanelOrder, DockKeys).Where(k => _workspace == "Big Library" || IsDockPanelVisible(k)).ToList();
-
-    private void ApplyStudioPanelOrder()
-    {
-        _app.StudioPanelOrder = NormalizeOrder(_app.StudioPanelOrder, StudioKeys);
-        for (var i = 0; i < 4; i++) Grid.SetColumn(GetStudioPanel(_app.StudioPanelOrder[i])!, i);
-        ApplyStudioPanelWidths();
-    }
-
-    private void ApplyFourDeckPanelOrder()
-    {
-        _app.FourDeckPanelOrder = NormalizeOrder(_app.FourDeckPanelOrder, FourDeckKeys);
-        var shown = new[] { _app.ShowDeckA, _app.ShowDeckB, _app.ShowDeckC, _app.ShowDeckD };
-        for (var i = 0; i < 4; i++)
-        {
-            var key = _app.FourDeckPanelOrder[i];
-            var visible = shown[Array.IndexOf(FourDeckKeys, key)];
-            var panel = GetFourDeckPanel(key)!;
-            Grid.SetColumn(panel, i);
-            panel.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
-            FourDeckWorkspace.ColumnDefinitions[i].Width = visible ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
-        }
-    }
-
-    private void ProcessSchedules()
-    {
-        var now = DateTime.Now;
-        foreach (var evt in _schedule.Where(s => s.IsDue(now)).ToList())
-        {
-            var block = evt.Run(now);
-            Storage.Save("schedule", _schedule.ToList());
-            if (block.Count == 0) { TxtStatus.Text = $"Scheduled \"{evt.Title}\" has no readable audio."; continue; }
-            var index = _current != null ? _playlist.IndexOf(_current) : -1;
-            if (index < 0) index = _lastIndex;
-            index = Math.Clamp(index + 1, 0, _playlist.Count);
-            foreach (var track in block) _playlist.Insert(index++, track);
-            _engine.PlayTrack(block[0], crossfade: true);
-            TxtStatus.Text = $"Scheduled \"{evt.Title}\" started ({block.Count} tracks).";
-        }
     }
 }
