@@ -16,6 +16,5 @@ namespace BroadcasterPro
     {
         private Brush ResourceBrush(string k) => (Brush)FindResource(k);
         private bool IsDockPanelVisible(string key) { var b = GetDockPanel(key); return b != null && b.Visibility == Visibility.Visible; }
-        private bool IsDockPanelShown(string key) { var b = GetDockPanel(key); return b != null && b.Visibility == Visibility.Visible; }
     }
 }
