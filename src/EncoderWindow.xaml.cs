@@ -13,14 +13,14 @@ namespace BroadcasterPro
     public partial class EncoderWindow : Window
     {
         private readonly StreamEncoder _enc;
-        private readonly EncoderSettings _s;
+        private readonly EncoderSettings _settings;
         private readonly DispatcherTimer _timer;
 
         public EncoderWindow(StreamEncoder enc)
         {
             InitializeComponent();
             _enc = enc;
-            _s = enc.Settings;
+            _settings = enc.Settings;
 
             CmbBitrate.ItemsSource = new[] { 32, 48, 64, 96, 128, 160, 192, 256, 320 };
             LoadSettings();
@@ -33,45 +33,45 @@ namespace BroadcasterPro
 
         private void LoadSettings()
         {
-            CmbType.SelectedIndex = (int)_s.ServerType;
-            TxtHost.Text = _s.Host;
-            TxtPort.Text = _s.Port.ToString();
-            TxtPassword.Password = _s.Password;
-            TxtAdmin.Password = _s.AdminPassword;
-            TxtMount.Text = _s.Mount;
-            TxtSid.Text = _s.Sid.ToString();
-            CmbBitrate.SelectedItem = _s.Bitrate;
+            CmbType.SelectedIndex = (int)_settings.ServerType;
+            TxtHost.Text = _settings.Host;
+            TxtPort.Text = _settings.Port.ToString();
+            TxtPassword.Password = _settings.Password;
+            TxtAdmin.Password = _settings.AdminPassword;
+            TxtMount.Text = _settings.Mount;
+            TxtSid.Text = _settings.Sid.ToString();
+            CmbBitrate.SelectedItem = _settings.Bitrate;
             if (CmbBitrate.SelectedItem == null) CmbBitrate.SelectedItem = 128;
-            TxtName.Text = _s.StreamName;
-            TxtGenre.Text = _s.Genre;
-            TxtDesc.Text = _s.Description;
-            TxtUrl.Text = _s.Url;
-            ChkPublic.IsChecked = _s.IsPublic;
-            ChkReconnect.IsChecked = _s.AutoReconnect;
-            TxtRetry.Text = _s.ReconnectDelaySeconds.ToString();
-            ChkAutoStart.IsChecked = _s.AutoStart;
+            TxtName.Text = _settings.StreamName;
+            TxtGenre.Text = _settings.Genre;
+            TxtDesc.Text = _settings.Description;
+            TxtUrl.Text = _settings.Url;
+            ChkPublic.IsChecked = _settings.IsPublic;
+            ChkReconnect.IsChecked = _settings.AutoReconnect;
+            TxtRetry.Text = _settings.ReconnectDelaySeconds.ToString();
+            ChkAutoStart.IsChecked = _settings.AutoStart;
             Type_Changed(null, null); // показать/скрыть поля под тип сервера
         }
 
         private void ApplySettings()
         {
-            _s.ServerType = (ServerType)Math.Max(0, CmbType.SelectedIndex);
-            _s.Host = TxtHost.Text.Trim();
-            if (int.TryParse(TxtPort.Text, out int port) && port > 0 && port < 65535) _s.Port = port;
-            _s.Password = TxtPassword.Password;
-            _s.AdminPassword = TxtAdmin.Password;
-            _s.Mount = string.IsNullOrWhiteSpace(TxtMount.Text) ? "/stream" : TxtMount.Text.Trim();
-            if (int.TryParse(TxtSid.Text, out int sid) && sid > 0) _s.Sid = sid;
-            if (CmbBitrate.SelectedItem is int b) _s.Bitrate = b;
-            _s.StreamName = TxtName.Text;
-            _s.Genre = TxtGenre.Text;
-            _s.Description = TxtDesc.Text;
-            _s.Url = TxtUrl.Text;
-            _s.IsPublic = ChkPublic.IsChecked == true;
-            _s.AutoReconnect = ChkReconnect.IsChecked == true;
-            if (int.TryParse(TxtRetry.Text, out int retry) && retry > 0) _s.ReconnectDelaySeconds = retry;
-            _s.AutoStart = ChkAutoStart.IsChecked == true;
-            Storage.Save("encoder", _s);
+            _settings.ServerType = (ServerType)Math.Max(0, CmbType.SelectedIndex);
+            _settings.Host = TxtHost.Text.Trim();
+            if (int.TryParse(TxtPort.Text, out int port) && port > 0 && port < 65535) _settings.Port = port;
+            _settings.Password = TxtPassword.Password;
+            _settings.AdminPassword = TxtAdmin.Password;
+            _settings.Mount = string.IsNullOrWhiteSpace(TxtMount.Text) ? "/stream" : TxtMount.Text.Trim();
+            if (int.TryParse(TxtSid.Text, out int sid) && sid > 0) _settings.Sid = sid;
+            if (CmbBitrate.SelectedItem is int b) _settings.Bitrate = b;
+            _settings.StreamName = TxtName.Text;
+            _settings.Genre = TxtGenre.Text;
+            _settings.Description = TxtDesc.Text;
+            _settings.Url = TxtUrl.Text;
+            _settings.IsPublic = ChkPublic.IsChecked == true;
+            _settings.AutoReconnect = ChkReconnect.IsChecked == true;
+            if (int.TryParse(TxtRetry.Text, out int retry) && retry > 0) _settings.ReconnectDelaySeconds = retry;
+            _settings.AutoStart = ChkAutoStart.IsChecked == true;
+            Storage.Save("encoder", _settings);
         }
 
         private void Type_Changed(object sender, SelectionChangedEventArgs e)

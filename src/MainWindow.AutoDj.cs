@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         var (mainL, mainR) = _engine.TakeMicPeaks();
         var inlinePeak = Math.Max(mainL, mainR);
         InlineMicMeterL.Value = MeterScale(mainL);
-        InlineMicMeterR.Value = MeterScale(ChkInlineS.IsChecked == true ? mainR : inlinePeak);
+        InlineMicMeterR.Value = MeterScale(ChkInlineStereo.IsChecked == true ? mainR : inlinePeak);
         if (_inlineAutoGain && _engine.MicrophoneOn && inlinePeak > 0.003f)
         {
             var current = _engine.MicVolume;

@@ -19,18 +19,18 @@ public partial class MainWindow
 
     private void StudioPanelHeader_Move(object sender, MouseEventArgs e)
     {
-        var activeSender = sender as FrameworkElement;
-        if (e.LeftButton != MouseButtonState.Pressed || activeSender?.Tag is not string key) return;
+        var header = sender as FrameworkElement;
+        if (e.LeftButton != MouseButtonState.Pressed || header?.Tag is not string key) return;
         var current = e.GetPosition(this);
         if (Math.Abs(current.X - _studioPanelDragStart.X) < SystemParameters.MinimumHorizontalDragDistance &&
             Math.Abs(current.Y - _studioPanelDragStart.Y) < SystemParameters.MinimumVerticalDragDistance) return;
-        DragDrop.DoDragDrop(activeSender, new DataObject("PrimalStudioPanel", key), DragDropEffects.Move);
+        DragDrop.DoDragDrop(header, new DataObject("PrimalStudioPanel", key), DragDropEffects.Move);
     }
 
     private void StudioPanelHeader_DragOver(object sender, DragEventArgs e)
     {
-        var activeSender = sender as FrameworkElement;
-        e.Effects = activeSender?.Tag is string key &&
+        var header = sender as FrameworkElement;
+        e.Effects = header?.Tag is string key &&
                     e.Data.GetData("PrimalStudioPanel") is string source &&
                     !string.Equals(source, key, StringComparison.Ordinal)
             ? DragDropEffects.Move
@@ -40,8 +40,8 @@ public partial class MainWindow
 
     private void StudioPanelHeader_Drop(object sender, DragEventArgs e)
     {
-        var activeSender = sender as FrameworkElement;
-        if (activeSender?.Tag is not string target ||
+        var header = sender as FrameworkElement;
+        if (header?.Tag is not string target ||
             e.Data.GetData("PrimalStudioPanel") is not string source || source == target) return;
 
         var sourcePanel = GetStudioPanel(source);
@@ -68,18 +68,18 @@ public partial class MainWindow
 
     private void PanelHeader_Move(object sender, MouseEventArgs e)
     {
-        var activeSender = sender as FrameworkElement;
-        if (e.LeftButton != MouseButtonState.Pressed || activeSender?.Tag is not string key) return;
+        var header = sender as FrameworkElement;
+        if (e.LeftButton != MouseButtonState.Pressed || header?.Tag is not string key) return;
         var current = e.GetPosition(this);
         if (Math.Abs(current.X - _panelDragStart.X) < SystemParameters.MinimumHorizontalDragDistance &&
             Math.Abs(current.Y - _panelDragStart.Y) < SystemParameters.MinimumVerticalDragDistance) return;
-        DragDrop.DoDragDrop(activeSender, new DataObject("BroadcasterPanel", key), DragDropEffects.Move);
+        DragDrop.DoDragDrop(header, new DataObject("BroadcasterPanel", key), DragDropEffects.Move);
     }
 
     private void PanelHeader_DragOver(object sender, DragEventArgs e)
     {
-        var activeSender = sender as FrameworkElement;
-        e.Effects = activeSender?.Tag is string key &&
+        var header = sender as FrameworkElement;
+        e.Effects = header?.Tag is string key &&
                     e.Data.GetDataPresent("BroadcasterPanel") &&
                     !string.Equals(e.Data.GetData("BroadcasterPanel") as string, key, StringComparison.Ordinal)
             ? DragDropEffects.Move
@@ -89,8 +89,8 @@ public partial class MainWindow
 
     private void PanelHeader_Drop(object sender, DragEventArgs e)
     {
-        var activeSender = sender as FrameworkElement;
-        if (activeSender?.Tag is not string target ||
+        var header = sender as FrameworkElement;
+        if (header?.Tag is not string target ||
             e.Data.GetData("BroadcasterPanel") is not string source) return;
 
         var sourcePanel = GetDockPanel(source);

@@ -92,14 +92,14 @@ public partial class MainWindow
         _engine.MasterVolume = (float)SldInlineMusic.Value;
         if (Math.Abs(SldMaster.Value - SldInlineMusic.Value) > 0.0001)
             SldMaster.Value = SldInlineMusic.Value;
-        TxtInlineMusicGain.Text = FormatGain(SldInlineMusic.Value, ChkInlineV.IsChecked == true);
+        TxtInlineMusicGain.Text = FormatGain(SldInlineMusic.Value, ChkInlineDecibels.IsChecked == true);
     }
 
     private void InlineMicGain_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         if (!_init) _engine.MicVolume = (float)SldInlineMic.Value;
         if (TxtInlineMicGain is not null)
-            TxtInlineMicGain.Text = FormatGain(SldInlineMic.Value, ChkInlineV.IsChecked == true);
+            TxtInlineMicGain.Text = FormatGain(SldInlineMic.Value, ChkInlineDecibels.IsChecked == true);
     }
 
     private void InlineMic_Click(object sender, RoutedEventArgs e)
@@ -238,8 +238,8 @@ public partial class MainWindow
         TxtInlineMicStatus.Foreground = micOn && _engine.MicAir ? (Brush)FindResource("Green") : (Brush)FindResource("Muted");
         ChkInlineAir.IsChecked = _engine.MicAir;
         ChkInlineCue.IsChecked = _engine.MicCue;
-        TxtInlineMusicGain.Text = FormatGain(SldInlineMusic.Value, ChkInlineV.IsChecked == true);
-        TxtInlineMicGain.Text = FormatGain(SldInlineMic.Value, ChkInlineV.IsChecked == true);
+        TxtInlineMusicGain.Text = FormatGain(SldInlineMusic.Value, ChkInlineDecibels.IsChecked == true);
+        TxtInlineMicGain.Text = FormatGain(SldInlineMic.Value, ChkInlineDecibels.IsChecked == true);
     }
 
     private void Device_Changed(object sender, SelectionChangedEventArgs e)

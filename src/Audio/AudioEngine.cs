@@ -278,7 +278,7 @@ namespace BroadcasterPro.Audio
             => _encoders = _encoders.Append(e).ToArray();
 
         /// <summary>Peak levels since the last call, as measured by the master tap.</summary>
-        public (float main, float cue) TakePeaks() => _tap.TakePeaks();
+        public (float left, float right) TakePeaks() => _tap.TakePeaks();
 
         public bool IsRecording { get { lock (_recordLock) return _recorder != null; } }
 
@@ -432,34 +432,34 @@ namespace BroadcasterPro.Audio
         /// <summary>Load the inactive deck with the track and fade/switch to it.</summary>
         public bool PlayTrack(Track t, bool crossfade)
         {
-            var outgoing = Active == DeckA ? DeckB : DeckA;
-            var incoming = Active;
+            var incoming = Active == DeckA ? DeckB : DeckA;
+            var outgoing = Active;
 
             // The newly loaded deck goes on air, not to the cue feed
-            outgoing.CueMonitor = false;
+            incoming.CueMonitor = false;
 
-            try { outgoing.Load(t); }
+            try { incoming.Load(t); }
             catch (Exception ex)
             {
                 Error?.Invoke($"Cannot play \"{t.Display}\": {ex.Message}");
                 return false;
             }
 
-            if (crossfade && incoming != null && incoming.IsPlaying && CrossfadeSeconds > 0)
+            if (crossfade && outgoing != null && outgoing.IsPlaying && CrossfadeSeconds > 0)
             {
-                incoming.FadeTo(0f, CrossfadeSeconds, stopAtEnd: true);
-                outgoing.SetGain(0f);
-                outgoing.Play();
-                outgoing.FadeTo(1f, CrossfadeSeconds, stopAtEnd: false);
+                outgoing.FadeTo(0f, CrossfadeSeconds, stopAtEnd: true);
+                incoming.SetGain(0f);
+                incoming.Play();
+                incoming.FadeTo(1f, CrossfadeSeconds, stopAtEnd: false);
             }
             else
             {
-                incoming?.Stop();
-                outgoing.SetGain(1f);
-                outgoing.Play();
+                outgoing?.Stop();
+                incoming.SetGain(1f);
+                incoming.Play();
             }
 
-            Active = outgoing;
+            Active = incoming;
             _triggeredFor = null;
             NowPlayingChanged?.Invoke(t);
             return true;

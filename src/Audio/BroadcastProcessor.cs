@@ -132,11 +132,11 @@ namespace BroadcasterPro.Audio
                 float high = s - _mid[ch];
 
                 // Recombine the bands at their gains, then the sub and air stages.
-                float sub = low * LowGain + mid * MidGain + high * HighGain;
-                sub = _airFilter.Process(ch, _subFilter.Process(ch, sub));
+                float output = low * LowGain + mid * MidGain + high * HighGain;
+                output = _airFilter.Process(ch, _subFilter.Process(ch, output));
 
                 // Level tracking for gate & compressor
-                float level = Math.Abs(sub);
+                float level = Math.Abs(output);
                 float followCoeff = level > _envelope[ch] ? 0.02f : 0.0006f; // attack / release
                 _envelope[ch] += followCoeff * (level - _envelope[ch]);
 
@@ -148,7 +148,7 @@ namespace BroadcasterPro.Audio
                     float target = _envelope[ch] < gateThreshold ? 0.06f : 1f;
                     float coeff = target > _gateGain[ch] ? 0.025f : 0.0012f; // quick open / slow close
                     _gateGain[ch] += coeff * (target - _gateGain[ch]);
-                    sub *= _gateGain[ch];
+                    output *= _gateGain[ch];
                 }
 
                 // Compressor: above threshold, reduce gain by ratio
@@ -164,11 +164,11 @@ namespace BroadcasterPro.Audio
                     float coeff = target < _compressGain[ch] ? 0.02f : 0.0008f;
                     _compressGain[ch] += coeff * (target - _compressGain[ch]);
 
-                    sub *= _compressGain[ch] * DbToLinear(Math.Clamp(MakeupGainDb, 0f, 12f));
+                    output *= _compressGain[ch] * DbToLinear(Math.Clamp(MakeupGainDb, 0f, 12f));
                 }
 
                 // Output limiter: hard clamp just below full scale.
-                buffer[offset + n] = LimiterEnabled ? Math.Clamp(sub, -0.98f, 0.98f) : sub;
+                buffer[offset + n] = LimiterEnabled ? Math.Clamp(output, -0.98f, 0.98f) : output;
             }
 
             return read;

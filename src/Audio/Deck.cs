@@ -120,7 +120,7 @@ public sealed class Deck : ISampleProvider, IDisposable
             {
                 if (_gain < _fadeTarget) _gain = Math.Min(_fadeTarget, _gain + _fadeStep);
                 else if (_gain > _fadeTarget) _gain = Math.Max(_fadeTarget, _gain - _fadeStep);
-                float channel_gain = MathF.Sqrt(_gain) * channelGain;
+                float frameGain = MathF.Sqrt(_gain) * channelGain;
                 for (int c = 0; c < 2; c++)
                 {
                     int j = offset + i + c;
@@ -130,7 +130,7 @@ public sealed class Deck : ISampleProvider, IDisposable
                     float low = _eqLowState[c];
                     float mid = _eqMidState[c] - low;
                     float high = x - _eqMidState[c];
-                    buffer[j] = (low * _eqLow + mid * _eqMid + high * _eqHigh) * channel_gain;
+                    buffer[j] = (low * _eqLow + mid * _eqMid + high * _eqHigh) * frameGain;
                 }
                 blockPeak = Math.Max(blockPeak, Math.Max(Math.Abs(buffer[offset + i]), Math.Abs(buffer[offset + i + 1])));
             }
