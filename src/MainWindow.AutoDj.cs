@@ -355,7 +355,7 @@ public partial class MainWindow : Window
             "Auto Queue" => "Auto Queue is active; playout remains under operator control.",
             _ => "Manual mode is active. Select and start tracks yourself.",
         };
-        BroadcasterPro.Services.Storage.Save("app", _app);
+        Storage.Save("app", _app);
     }
 
     private void SyncAutomationModeFromFlags()

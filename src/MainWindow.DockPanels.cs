@@ -211,7 +211,7 @@ public partial class MainWindow
 
     private void SaveStudioPanelOrder()
     {
-        _app.StudioPanelOrder = new[] { "Deck A", "Mixer", "Deck B", "Voice FX" }
+        _app.StudioPanelOrder = StudioKeys
             .OrderBy(key => GetStudioPanel(key) is { } panel ? Grid.GetColumn(panel) : int.MaxValue)
             .ToList();
         ApplyStudioPanelWidths();
@@ -221,9 +221,9 @@ public partial class MainWindow
     private void ResetPanels_Click(object sender, RoutedEventArgs e)
     {
         SetWorkspace("Primal Players");   // first: leaving the old layout captures its widths
-        _app.PanelOrder = ["Queue", "Library", "History", "Cart wall", "Encoder"];
-        _app.StudioPanelOrder = ["Deck A", "Mixer", "Deck B", "Voice FX"];
-        _app.FourDeckPanelOrder = ["4 Deck A", "4 Deck B", "4 Deck C", "4 Deck D"];
+        _app.PanelOrder = [.. DockKeys];
+        _app.StudioPanelOrder = [.. StudioKeys];
+        _app.FourDeckPanelOrder = [.. FourDeckKeys];
         _app.PanelWeights = [2.5, 1.8, 1.2, 1.2, 1.3];
         _app.ShowHistory = _app.ShowCartWall = _app.ShowEncoder = false;
         _app.ShowQueue = _app.ShowLibrary = _app.ShowVoiceFx = true;

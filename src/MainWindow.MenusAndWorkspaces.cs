@@ -6,6 +6,7 @@ using System.Collections;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using System.Threading.Tasks;
@@ -169,7 +170,7 @@ public partial class MainWindow
         var decibels = 20 * Math.Log10(peak);
         return Math.Clamp((decibels + 30) / 30 * 100, 0, 100);
     }
-    private void InlineTalk_Down(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void InlineTalk_Down(object sender, MouseButtonEventArgs e)
     {
         try
         {
@@ -200,13 +201,13 @@ public partial class MainWindow
         e.Handled = true;
     }
 
-    private void InlineTalk_Up(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void InlineTalk_Up(object sender, MouseButtonEventArgs e)
     {
         EndInlineTalk();
         e.Handled = true;
     }
 
-    private void InlineTalk_LostCapture(object sender, System.Windows.Input.MouseEventArgs e) => EndInlineTalk();
+    private void InlineTalk_LostCapture(object sender, MouseEventArgs e) => EndInlineTalk();
 
     private void EndInlineTalk()
     {
@@ -364,7 +365,7 @@ public partial class MainWindow
 
     // Capture the mouse-down anchor on whichever dockable panel header
     // was pressed.
-    private void PanelHeader_Down(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void PanelHeader_Down(object sender, MouseButtonEventArgs e)
         => _panelDragStart = e.GetPosition(this);
 
     // ---- Dockable / resizable panel shell ----
@@ -445,7 +446,7 @@ public partial class MainWindow
         TxtStatus.Text = shown ? $"{key} panel added to the studio." : $"{key} panel removed from the studio.";
     }
 
-    private void RegisterStudioPanelHeader(System.Windows.FrameworkElement header, string key)
+    private void RegisterStudioPanelHeader(FrameworkElement header, string key)
     {
         header.Tag = key;
         header.PreviewMouseLeftButtonDown += StudioPanelHeader_Down;
@@ -455,7 +456,7 @@ public partial class MainWindow
         header.AllowDrop = true;
     }
 
-    private void RegisterFourDeckHeader(System.Windows.FrameworkElement header, string key)
+    private void RegisterFourDeckHeader(FrameworkElement header, string key)
     {
         header.Tag = key;
         header.PreviewMouseLeftButtonDown += FourDeckHeader_Down;
@@ -465,42 +466,39 @@ public partial class MainWindow
         header.AllowDrop = true;
     }
 
-    private void FourDeckHeader_Down(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void FourDeckHeader_Down(object sender, MouseButtonEventArgs e)
         => _studioPanelDragStart = e.GetPosition(this);
 
-    private void FourDeckHeader_Move(object sender, System.Windows.Input.MouseEventArgs e)
+    private void FourDeckHeader_Move(object sender, MouseEventArgs e)
     {
-        if (e.LeftButton != System.Windows.Input.MouseButtonState.Pressed
-            || sender is not System.Windows.FrameworkElement { Tag: string key }) return;
+        if (e.LeftButton != MouseButtonState.Pressed
+            || sender is not FrameworkElement { Tag: string key }) return;
         var pos = e.GetPosition(this);
         if (Math.Abs(pos.X - _studioPanelDragStart.X) < SystemParameters.MinimumHorizontalDragDistance
             && Math.Abs(pos.Y - _studioPanelDragStart.Y) < SystemParameters.MinimumVerticalDragDistance) return;
         // Only the Deck A/B/C/D columns of the four-deck layout can swap.
-        DragDrop.DoDragDrop((System.Windows.DependencyObject)sender,
-            new System.Windows.DataObject("PrimalFourDeckPanel", key), System.Windows.DragDropEffects.Move);
+        DragDrop.DoDragDrop((DependencyObject)sender,
+            new DataObject("PrimalFourDeckPanel", key), DragDropEffects.Move);
     }
 
-    private void FourDeckHeader_DragOver(object sender, System.Windows.DragEventArgs e)
+    private void FourDeckHeader_DragOver(object sender, DragEventArgs e)
     {
-        e.Effects = sender is System.Windows.FrameworkElement { Tag: string target }
+        e.Effects = sender is FrameworkElement { Tag: string target }
             && e.Data.GetData("PrimalFourDeckPanel") is string source
             && source != target
-                ? System.Windows.DragDropEffects.Move
-                : System.Windows.DragDropEffects.None;
+                ? DragDropEffects.Move
+                : DragDropEffects.None;
         e.Handled = true;
     }
 
-    private void FourDeckHeader_Drop(object sender, System.Windows.DragEventArgs e)
+    private void FourDeckHeader_Drop(object sender, DragEventArgs e)
     {
-        if (sender is not System.Windows.FrameworkElement { Tag: string target }
+        if (sender is not FrameworkElement { Tag: string target }
             || e.Data.GetData("PrimalFourDeckPanel") is not string source
             || source == target) return;
         var sourceElement = GetFourDeckPanel(source);
         var targetElement = GetFourDeckPanel(target);
         if (sourceElement is null || targetElement is null) return;
-
-        _ = System.Windows.Controls.Grid.GetColumn(sourceElement);
-        _ = System.Windows.Controls.Grid.GetColumn(targetElement);
 
         var sourceIndex = _app.FourDeckPanelOrder.IndexOf(source);
         var targetIndex = _app.FourDeckPanelOrder.IndexOf(target);
@@ -514,7 +512,7 @@ public partial class MainWindow
         e.Handled = true;
     }
 
-    private System.Windows.UIElement? GetFourDeckPanel(string key) => key switch
+    private UIElement? GetFourDeckPanel(string key) => key switch
     {
         "4 Deck A" => DeckUiA4,
         "4 Deck B" => DeckUiB4,
@@ -523,6 +521,6 @@ public partial class MainWindow
         _ => null
     };
 
-    private void StudioPanelHeader_Down(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void StudioPanelHeader_Down(object sender, MouseButtonEventArgs e)
         => _studioPanelDragStart = e.GetPosition(this);
 }

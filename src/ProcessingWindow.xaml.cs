@@ -18,7 +18,7 @@ namespace BroadcasterPro
             CompressorBox.IsChecked = engine.Processor.CompressorEnabled;
             LimiterBox.IsChecked = engine.Processor.LimiterEnabled;
             DuckingBox.IsChecked = engine.VoiceDucking.Enabled;
-            DuckingSlider.Value = System.Math.Clamp(engine.VoiceDucking.Amount, 0, 0.9);
+            DuckingSlider.Value = Math.Clamp(engine.VoiceDucking.Amount, 0, 0.9);
             _initializing = false;
             RefreshValues();
         }

@@ -1,14 +1,19 @@
+using System.ComponentModel;
+using System.Windows;
+using BroadcasterPro.Audio;
+using BroadcasterPro.Services;
+
 namespace BroadcasterPro;
 
-public partial class VoiceFxDynamicsWindow : System.Windows.Window
+public partial class VoiceFxDynamicsWindow : Window
 {
-    private readonly BroadcasterPro.Audio.AudioEngine _engine;
+    private readonly AudioEngine _engine;
 
-    private readonly BroadcasterPro.Services.AppSettings _settings;
+    private readonly AppSettings _settings;
 
-    private readonly VoiceFxDynamicsWindow.VoiceState _airInitial;
+    private readonly VoiceState _airInitial;
 
-    private readonly VoiceFxDynamicsWindow.VoiceState _cueInitial;
+    private readonly VoiceState _cueInitial;
 
     private readonly bool _duckInitial;
 
@@ -16,12 +21,12 @@ public partial class VoiceFxDynamicsWindow : System.Windows.Window
 
     private bool _initializing = true;
 
-    public VoiceFxDynamicsWindow(BroadcasterPro.Audio.AudioEngine engine, BroadcasterPro.Services.AppSettings settings)
+    public VoiceFxDynamicsWindow(AudioEngine engine, AppSettings settings)
     {
         _engine = engine;
         _settings = settings;
-        _airInitial = VoiceFxDynamicsWindow.VoiceState.From(engine.VoiceProcessor);
-        _cueInitial = VoiceFxDynamicsWindow.VoiceState.From(engine.VoiceCueProcessor);
+        _airInitial = VoiceState.From(engine.VoiceProcessor);
+        _cueInitial = VoiceState.From(engine.VoiceCueProcessor);
         _duckInitial = engine.VoiceDucking.Enabled;
         _duckAmountInitial = engine.VoiceDucking.Amount;
         InitializeComponent();
@@ -39,7 +44,7 @@ public partial class VoiceFxDynamicsWindow : System.Windows.Window
         ApplyValues();
     }
 
-    private void Control_Changed(object sender, System.Windows.RoutedEventArgs e)
+    private void Control_Changed(object sender, RoutedEventArgs e)
     {
         if (!_initializing && HighPassValue != null)
         {
@@ -61,7 +66,7 @@ public partial class VoiceFxDynamicsWindow : System.Windows.Window
         DuckingValue.Text = $"{DuckingSlider.Value:0}%";
     }
 
-    private void Apply(BroadcasterPro.Audio.BroadcastProcessor processor)
+    private void Apply(BroadcastProcessor processor)
     {
         processor.HighPassEnabled = HighPassBox.IsChecked == true;
         processor.HighPassHz = (float)HighPassSlider.Value;
@@ -73,7 +78,7 @@ public partial class VoiceFxDynamicsWindow : System.Windows.Window
         processor.MakeupGainDb = (float)MakeupSlider.Value;
     }
 
-    private void Save_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Save_Click(object sender, RoutedEventArgs e)
     {
         _settings.VoiceHighPassEnabled = HighPassBox.IsChecked == true;
         _settings.VoiceHighPassHz = HighPassSlider.Value;
@@ -85,16 +90,16 @@ public partial class VoiceFxDynamicsWindow : System.Windows.Window
         _settings.VoiceMakeupGainDb = MakeupSlider.Value;
         _settings.VoiceDuckingEnabled = DuckingBox.IsChecked == true;
         _settings.VoiceDuckingAmount = DuckingSlider.Value / 100.0;
-        BroadcasterPro.Services.Storage.Save("app", _settings);
-        base.DialogResult = true;
+        Storage.Save("app", _settings);
+        DialogResult = true;
     }
 
-    private void Cancel_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void Cancel_Click(object sender, RoutedEventArgs e)
     {
         Close();
     }
 
-    private void Restore(VoiceFxDynamicsWindow.VoiceState air, VoiceFxDynamicsWindow.VoiceState cue)
+    private void Restore(VoiceState air, VoiceState cue)
     {
         air.Apply(_engine.VoiceProcessor);
         cue.Apply(_engine.VoiceCueProcessor);
@@ -102,9 +107,9 @@ public partial class VoiceFxDynamicsWindow : System.Windows.Window
         _engine.VoiceDucking.Amount = _duckAmountInitial;
     }
 
-    protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+    protected override void OnClosing(CancelEventArgs e)
     {
-        if (!base.DialogResult.GetValueOrDefault())
+        if (!DialogResult.GetValueOrDefault())
         {
             Restore(_airInitial, _cueInitial);
         }
@@ -113,12 +118,12 @@ public partial class VoiceFxDynamicsWindow : System.Windows.Window
 
     private sealed record VoiceState(bool HighPassEnabled, float HighPassHz, bool NoiseGateEnabled, float GateThresholdDb, bool CompressorEnabled, float CompressorThresholdDb, float CompressorRatio, float MakeupGainDb)
     {
-        public static VoiceState From(BroadcasterPro.Audio.BroadcastProcessor p)
+        public static VoiceState From(BroadcastProcessor p)
         {
             return new VoiceState(p.HighPassEnabled, p.HighPassHz, p.NoiseGateEnabled, p.GateThresholdDb, p.CompressorEnabled, p.CompressorThresholdDb, p.CompressorRatio, p.MakeupGainDb);
         }
 
-        public void Apply(BroadcasterPro.Audio.BroadcastProcessor p)
+        public void Apply(BroadcastProcessor p)
         {
             p.HighPassEnabled = HighPassEnabled;
             p.HighPassHz = HighPassHz;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BroadcasterPro.Models;
+using BroadcasterPro.Streaming;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
@@ -120,7 +121,7 @@ namespace BroadcasterPro.Audio
         public event Action<string> Error;
 
         /// <summary>Supplies the next track when the active one nears its end or finishes.</summary>
-        public System.Func<Track> RequestNext { get; set; }
+        public Func<Track> RequestNext { get; set; }
 
         public AudioEngine()
         {
@@ -274,7 +275,7 @@ namespace BroadcasterPro.Audio
 
         /// <summary>Add a stream encoder; it is fed from the next captured
         /// buffer onward.</summary>
-        public void AddEncoder(BroadcasterPro.Streaming.StreamEncoder e)
+        public void AddEncoder(StreamEncoder e)
             => _encoders = _encoders.Append(e).ToArray();
 
         /// <summary>Peak levels since the last call, as measured by the master tap.</summary>
@@ -573,8 +574,8 @@ namespace BroadcasterPro.Audio
             }
         }
 
-        private BroadcasterPro.Streaming.StreamEncoder[] _encoders =
-            Array.Empty<BroadcasterPro.Streaming.StreamEncoder>();
+        private StreamEncoder[] _encoders =
+            Array.Empty<StreamEncoder>();
 
         public void Dispose()
         {

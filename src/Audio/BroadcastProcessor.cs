@@ -24,7 +24,7 @@ namespace BroadcasterPro.Audio
         private readonly PeakFilter _subFilter = new(70f, 0.8f, SampleRate), _airFilter = new(11000f, 0.8f, SampleRate);
         private float _lowCrossoverHz = 180f, _highCrossoverHz = 3200f;
         private float _lowAlpha = Alpha(180f), _midAlpha = Alpha(3200f);
-        private float _highPassHz = 80f, _highPassAlpha = MathF.Exp(-6.2831855f * 80f / SampleRate);
+        private float _highPassHz = 80f, _highPassAlpha = MathF.Exp(-MathF.Tau * 80f / SampleRate);
 
         public float LowGain { get; set; } = 1f;
         public float MidGain { get; set; } = 1f;
@@ -76,7 +76,7 @@ namespace BroadcasterPro.Audio
             set
             {
                 _highPassHz = Math.Clamp(value, 25f, 250f);
-                _highPassAlpha = MathF.Exp(-6.2831855f * _highPassHz / SampleRate);
+                _highPassAlpha = MathF.Exp(-MathF.Tau * _highPassHz / SampleRate);
             }
         }
 
@@ -104,7 +104,7 @@ namespace BroadcasterPro.Audio
         public WaveFormat WaveFormat => _source.WaveFormat;
 
         private static float Alpha(float cutoff) =>
-            1f - MathF.Exp(-6.2831855f * cutoff / SampleRate);
+            1f - MathF.Exp(-MathF.Tau * cutoff / SampleRate);
 
         public int Read(float[] buffer, int offset, int count)
         {

@@ -165,13 +165,12 @@ public partial class DeckControl : UserControl
         Waveform.Children.Clear();
         int generation = ++_waveformGeneration;
         if (path is null || path.Length == 0 || !File.Exists(path)) return;
-        var sourcePath = path;
-        _ = Task.Run(() => ComputeWaveform(sourcePath, 256)).ContinueWith(task =>
+        _ = Task.Run(() => ComputeWaveform(path, 256)).ContinueWith(task =>
         {
             if (task.IsFaulted || task.IsCanceled) return;
             Dispatcher.BeginInvoke(() =>
             {
-                if (generation != _waveformGeneration || !string.Equals(_deck.Track?.Path, sourcePath, StringComparison.OrdinalIgnoreCase)) return;
+                if (generation != _waveformGeneration || !string.Equals(_deck.Track?.Path, path, StringComparison.OrdinalIgnoreCase)) return;
                 _waveformPeaks = task.Result;
                 RenderWaveform();
             });
