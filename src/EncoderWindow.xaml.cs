@@ -50,7 +50,7 @@ namespace BroadcasterPro
             ChkReconnect.IsChecked = _settings.AutoReconnect;
             TxtRetry.Text = _settings.ReconnectDelaySeconds.ToString();
             ChkAutoStart.IsChecked = _settings.AutoStart;
-            Type_Changed(null, null); // показать/скрыть поля под тип сервера
+            Type_Changed(null, null); // show or hide the fields for the server type
         }
 
         private void ApplySettings()
@@ -76,7 +76,7 @@ namespace BroadcasterPro
 
         private void Type_Changed(object sender, SelectionChangedEventArgs e)
         {
-            if (LblMount == null) return; // ещё не инициализировано
+            if (LblMount == null) return; // not initialized yet
             int i = CmbType.SelectedIndex;
             var vMount = i == 0 ? Visibility.Visible : Visibility.Collapsed;
             var vAdmin = i == 2 ? Visibility.Visible : Visibility.Collapsed;
@@ -112,7 +112,7 @@ namespace BroadcasterPro
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            // закрытие окна — не повод рвать эфир; только сохраняем настройки
+            // closing the window is no reason to cut the broadcast; only save the settings
             _timer.Stop();
             ApplySettings();
         }

@@ -29,7 +29,7 @@ wait_port() {  # wait_port PORT: until something listens on 127.0.0.1:PORT
 
 dotnet build "$PROJECT" -v q -nologo || exit 1
 
-# --- stand-ins and servers (each section is a later issue's) ---
+# --- stand-ins and servers ---
 
 # Firebird 3 (Debian's firebird3.0-server) for the station-storage tests: started as the firebird
 # user when nothing listens on 3050. fbguard -daemon forks; the pid file holds the server's pid,
