@@ -136,11 +136,11 @@ public static class Storage {
         foreach (string name in StateNames) {
             string path = Path.Combine(Dir, name + ".json");
             if (!File.Exists(path)) continue;
-            using var exists = connection.CreateCommand();
-            exists.CommandText = "SELECT DATEDIFF(MILLISECOND, UPDATED_AT, CURRENT_TIMESTAMP) FROM PB_APP_STATE WHERE STATE_KEY = @key";
-            exists.Parameters.Add("@key", FbDbType.VarChar, 64).Value = name;
+            using var rowAge = connection.CreateCommand();
+            rowAge.CommandText = "SELECT DATEDIFF(MILLISECOND, UPDATED_AT, CURRENT_TIMESTAMP) FROM PB_APP_STATE WHERE STATE_KEY = @key";
+            rowAge.Parameters.Add("@key", FbDbType.VarChar, 64).Value = name;
             // A row saved after the file wins; a file saved later (while Firebird was off or unreachable) is copied.
-            if (exists.ExecuteScalar() is { } age and not DBNull && Convert.ToDouble(age) < (DateTime.Now - File.GetLastWriteTime(path)).TotalMilliseconds) continue;
+            if (rowAge.ExecuteScalar() is { } age and not DBNull && Convert.ToDouble(age) < (DateTime.Now - File.GetLastWriteTime(path)).TotalMilliseconds) continue;
             SaveFirebird(connection, name, File.ReadAllText(path));
         }
     }
