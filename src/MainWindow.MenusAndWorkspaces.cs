@@ -304,12 +304,12 @@ public partial class MainWindow
     }
     private void UpdateThemeChecks()
     {
-        MenuThemePrimal.IsChecked = _app.Theme == "Primal Signal";
-        MenuThemeStudio.IsChecked = _app.Theme == "Aurora Wave";
-        MenuThemePulse.IsChecked = _app.Theme == "Neon Circuit";
-        MenuThemeOnAir.IsChecked = _app.Theme == "Live Ember";
-        MenuThemeLight.IsChecked = _app.Theme == "Pearl Studio";
-        MenuThemePrimalClassic.IsChecked = _app.Theme == "Primal Retro";
+        MenuThemePrimalSignal.IsChecked = _app.Theme == "Primal Signal";
+        MenuThemeAuroraWave.IsChecked = _app.Theme == "Aurora Wave";
+        MenuThemeNeonCircuit.IsChecked = _app.Theme == "Neon Circuit";
+        MenuThemeLiveEmber.IsChecked = _app.Theme == "Live Ember";
+        MenuThemePearlStudio.IsChecked = _app.Theme == "Pearl Studio";
+        MenuThemePrimalRetro.IsChecked = _app.Theme == "Primal Retro";
     }
     private void SetWorkspace(string name)
     {
