@@ -58,7 +58,6 @@ public partial class MainWindow : Window
         _licenseStatus = licenseStatus;
         UpdateLicenseTitle();
         Storage.Initialize();
-        TxtStatus.Text = Storage.DatabaseStatus;
         _app = Storage.Load<AppSettings>("app");
         if (!_app.StartupLayoutConfigured)
         {
@@ -186,6 +185,7 @@ public partial class MainWindow : Window
         foreach (var track in Storage.Load<List<Track>>("playlist")) _playlist.Add(track);
         PlaylistList.ItemsSource = _playlist;
         _playlist.CollectionChanged += (_, _) => { UpdateInfo(); Storage.Save("playlist", _playlist.ToList()); };
+        TxtStatus.Text = Storage.DatabaseStatus;   // after the loads: it names a state file that could not be read
 
         SldXfade.Value = _app.CrossfadeSeconds;
         TxtXfade.Text = $"{_app.CrossfadeSeconds:0} s";

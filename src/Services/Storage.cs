@@ -175,7 +175,12 @@ public static class Storage {
 
     static T LoadJson<T>(string name) where T : new() {
         try { string path = Path.Combine(Dir, name + ".json"); if (File.Exists(path)) return JsonSerializer.Deserialize<T>(File.ReadAllText(path)) ?? new T(); }
-        catch { }
+        catch (Exception ex) {
+            // Keep the unreadable file: the next save would overwrite the only copy of this state.
+            string kept = "";
+            try { File.Copy(Path.Combine(Dir, name + ".json"), Path.Combine(Dir, name + ".json.bad"), true); kept = $" and was kept as {name}.json.bad"; } catch { }
+            _databaseStatus = $"JSON station storage · {name}.json could not be read{kept}: " + ex.Message;
+        }
         return new T();
     }
 

@@ -158,5 +158,8 @@ public class StorageTests
         Assert.Empty(Storage.Load<List<PlayHistoryEntry>>("history"));
         File.WriteAllText(Path.Combine(Storage.Dir, "app.json"), "{ not json");
         Assert.Equal(0.8, Storage.Load<AppSettings>("app").MasterVolume);
+        // The broken file is kept aside, so the next save does not overwrite the only copy, and the status says so.
+        Assert.Equal("{ not json", File.ReadAllText(Path.Combine(Storage.Dir, "app.json.bad")));
+        Assert.Contains("app.json could not be read and was kept as app.json.bad", Storage.DatabaseStatus);
     }
 }
