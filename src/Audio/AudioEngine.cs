@@ -244,9 +244,10 @@ namespace BroadcasterPro.Audio
                 _clock?.Dispose();
                 _clock = null;
 
+                WaveOutEvent output = null;
                 try
                 {
-                    var output = new WaveOutEvent
+                    output = new WaveOutEvent
                     {
                         DeviceNumber = device,
                         DesiredLatency = 200,
@@ -258,6 +259,7 @@ namespace BroadcasterPro.Audio
                 }
                 catch (Exception ex)
                 {
+                    output?.Dispose();   // a device that failed to open or start is released
                     // The streams and recorder still run without a device; report it.
                     Error?.Invoke("Audio output error: " + ex.Message);
                     var started = System.Diagnostics.Stopwatch.StartNew();
@@ -288,6 +290,7 @@ namespace BroadcasterPro.Audio
             lock (_recordLock)
             {
                 _recorder?.Dispose();
+                _recorder = null;   // a new file that cannot be created leaves no recording running
                 _recorder = new WaveFileWriter(path, new WaveFormat(44100, 16, 2));
             }
         }

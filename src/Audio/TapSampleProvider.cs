@@ -19,7 +19,7 @@ public sealed class TapSampleProvider : ISampleProvider
     public int Read(float[] buffer, int offset, int count)
     {
         int read = _src.Read(buffer, offset, count);
-        float pl = _peakL, pr = _peakR;
+        float pl = 0f, pr = 0f;
         for (int i = 0; i + 1 < read; i += 2)
         {
             float l = Math.Abs(buffer[offset + i]);
@@ -27,8 +27,7 @@ public sealed class TapSampleProvider : ISampleProvider
             if (l > pl) pl = l;
             if (r > pr) pr = r;
         }
-        _peakL = pl;
-        _peakR = pr;
+        lock (_peakLock) { _peakL = Math.Max(_peakL, pl); _peakR = Math.Max(_peakR, pr); }   // a TakePeaks meanwhile is not undone
 
         var sink = PcmSink;
         if (sink != null && read > 0 && ((CaptureEnabled?.Invoke() ?? true)))
@@ -48,11 +47,15 @@ public sealed class TapSampleProvider : ISampleProvider
 
     public (float, float) TakePeaks()
     {
-        var peaks = (_peakL, _peakR);
-        _peakL = _peakR = 0f;
-        return peaks;
+        lock (_peakLock)
+        {
+            var peaks = (_peakL, _peakR);
+            _peakL = _peakR = 0f;
+            return peaks;
+        }
     }
 
     private readonly ISampleProvider _src;
     private float _peakL, _peakR;
+    private readonly object _peakLock = new();
 }

@@ -158,6 +158,9 @@ public class AudioEngineTests
             Assert.True(engine.IsRecording);
             engine.PlayTrack(Tone("show", 0.6, 660, 0.6f), false);
             Until(() => !engine.DeckA.IsPlaying);
+            // A second start into a folder that is not there ends the running recording and starts none.
+            Assert.Throws<DirectoryNotFoundException>(() => engine.StartRecording(Path.Combine(Dir, "missing", "again.wav")));
+            Assert.False(engine.IsRecording);
             engine.StopRecording();
             Assert.False(engine.IsRecording);
         }
